@@ -154,9 +154,16 @@ namespace WelnoRia
         private void DevolverInformacionUsuario()
         {
             // The literal text "null" is sent as the client secret.
-            ObtainAccessToken(caldelioAuthorizationResponse.Code, "null");
+            if (!ObtainAccessToken(caldelioAuthorizationResponse.Code, "null"))
+            {
+                return;
+            }
 
             string userInfo = ObtainUserInfo(accessToken);
+            if (userInfo == null)
+            {
+                return;
+            }
             AuthenticationDoneArgs args = new AuthenticationDoneArgs()
             {
                 UserInfo = userInfo,
@@ -206,7 +213,7 @@ namespace WelnoRia
             OnAuthenticationDone(args);
         }
 
-        private void ObtainAccessToken(string code, string clientSecret)
+        private bool ObtainAccessToken(string code, string clientSecret)
         {
             // Example: client "abc" and secret "null" give "abc:null" before encoding.
             string auth = clientID + ":" + clientSecret;
@@ -238,12 +245,12 @@ namespace WelnoRia
                     Error = ex.Message,
                     ErrorDescription = ex.InnerException?.Message
                 };
-
+                OnAuthenticationDone(args);
+                return false;
             }
-            // Parses whatever text is held here, which stays "" if the request threw.
             var json = JObject.Parse(responseInString);
             accessToken = json["access_token"].ToString();
-
+            return true;
         }
 
         /// <summary>
@@ -287,9 +294,10 @@ namespace WelnoRia
                     Error = ex.Message,
                     ErrorDescription = ex.InnerException?.Message
                 };
-
+                OnAuthenticationDone(args);
+                // Returns null when the request threw, after raising the error.
+                return null;
             }
-            // Returns "" when the request threw.
             return response;
         }
 
