@@ -29,7 +29,6 @@ namespace Example
                     app.Shutdown();
                     return;
                 }
-                Console.WriteLine(e.UserInfo);
                 List<UploadFile> filesToSign = files.Select(f => new UploadFile(Path.GetFileName(f), File.ReadAllBytes(f))).ToList();
                 // The PAdES or XAdES settings of the signature go in this json.
                 if (Path.GetExtension(files[0]).Equals(".xml", StringComparison.OrdinalIgnoreCase))
