@@ -217,7 +217,7 @@ namespace WelnoRia
         {
             // Example: client "abc" and secret "null" give "abc:null" before encoding.
             string auth = clientID + ":" + clientSecret;
-            auth = Base64urlencode(Encoding.UTF8.GetBytes(auth));
+            auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(auth));
             WebClient client = new WebClient
             {
                 Encoding = Encoding.UTF8

@@ -19,6 +19,7 @@ namespace WelnoRia.Tests
             Uri start = new Uri(oauthManager.GetStartUri("urn:acr:password", "openid profile", "es", "login"));
             NameValueCollection query = HttpUtility.ParseQueryString(start.Query);
             Assert.Equal(config.OAuthBaseUrl, start.GetLeftPart(UriPartial.Path));
+            Assert.Equal(config.ResourcesBaseUrl, oauthManager.GetTxResourcesUri().ToString());
             Assert.Equal("client1", query["client_id"]);
             Assert.Equal(config.RedirectUri, query["redirect_uri"]);
             Assert.Equal("code", query["response_type"]);

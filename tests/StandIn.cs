@@ -57,7 +57,7 @@ namespace WelnoRia.Tests
         {
             string auth = Convert.ToBase64String(Encoding.UTF8.GetBytes(config.ClientId + ":null"));
             WebClient client = new WebClient();
-            client.Headers.Add("Authorization", "Basic " + auth.Split('=')[0].Replace('+', '-').Replace('/', '_'));
+            client.Headers.Add("Authorization", "Basic " + auth);
             NameValueCollection data = new NameValueCollection()
             {
                 ["redirect_uri"] = new Uri(config.RedirectUri).ToString(),

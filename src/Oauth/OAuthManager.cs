@@ -82,8 +82,8 @@ namespace WelnoRia.Oauth
         /// </summary>
         public Uri GetTxResourcesUri()
         {
-            // Appends to the OAuth URL as given, with no check for a trailing slash.
-            return new Uri(txOauthUri + "/trustedx-resources");
+            // The path begins with "/", so it keeps only the scheme, host and port of the OAuth URL.
+            return new Uri(new Uri(txOauthUri), "/trustedx-resources");
         }
 
         private string GenerateRandom()

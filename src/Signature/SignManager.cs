@@ -54,9 +54,10 @@ namespace WelnoRia.Signature
                     }
                 };
 
-                // Blocks on the result; a failed status is not checked, so the error body reaches
+                // Blocks on the result; a failed status throws before the error body reaches
                 // ObtenerId.
                 var response = client.PostAsync(documentsUrl, requestContent);
+                response.Result.EnsureSuccessStatusCode();
 
                 var result = response.Result.Content.ReadAsStringAsync();
                 var responseString = result.Result;
