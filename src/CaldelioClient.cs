@@ -199,8 +199,7 @@ namespace WelnoRia
         {
             WebClient client = new WebClient();
             client.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + accessToken);
-            Byte[] response = client.DownloadData(url);
-            return response;
+            return client.DownloadData(url);
         }
 
         private void DevolverError()

@@ -94,8 +94,7 @@ namespace WelnoRia.Oauth
             {
                 random.GetBytes(randomNum);
             }
-            string randomNum2 = Convert.ToBase64String(randomNum);
-            return randomNum2;
+            return Convert.ToBase64String(randomNum);
         }
 
     }

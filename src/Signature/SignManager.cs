@@ -59,9 +59,7 @@ namespace WelnoRia.Signature
                 var response = client.PostAsync(documentsUrl, requestContent);
                 response.Result.EnsureSuccessStatusCode();
 
-                var result = response.Result.Content.ReadAsStringAsync();
-                var responseString = result.Result;
-                iDs.Add(ObtenerId(responseString));
+                iDs.Add(ObtenerId(response.Result.Content.ReadAsStringAsync().Result));
             }
             return iDs;
         }
@@ -102,7 +100,6 @@ namespace WelnoRia.Signature
         {
             InicioProcesoFirmaResponse response = new InicioProcesoFirmaResponse();
             JObject jFirma = JObject.Parse(jsonFirma);
-            JToken documents = jFirma["documents"];
             response.SignedId = jFirma["id"].ToString();
             response.UrlSignatureProcess = jFirma["self"].ToString();
             // Only the first pending task is used for the user's redirect.
@@ -120,8 +117,7 @@ namespace WelnoRia.Signature
         internal string ObtenerId(string jsonRespuesta)
         {
             var json = JObject.Parse(jsonRespuesta);
-            var id = json["id"].ToString();
-            return id;
+            return json["id"].ToString();
         }
 
 
@@ -133,9 +129,7 @@ namespace WelnoRia.Signature
             WebClient client = new WebClient();
             client.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + accessToken);
             client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-            string response = client.UploadString(processesUrl, jsonInput);
-
-            return response;
+            return client.UploadString(processesUrl, jsonInput);
         }
 
         /// <summary>
@@ -145,9 +139,7 @@ namespace WelnoRia.Signature
         {
             var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-            var result = httpClient.DeleteAsync(url);
-
-            return result.Result.StatusCode;
+            return httpClient.DeleteAsync(url).Result.StatusCode;
         }
     }
 }
