@@ -56,13 +56,13 @@ namespace WelnoRia.Model
             Console.WriteLine("Available protocols: ");
             bool supportsTls = false;
 
-            // TLS 1.2 is treated as supported only if this runtime's enum has a member with value
-            // 3072.
+            // TLS 1.2 is treated as supported only if this runtime's enum has a member with the
+            // value of Tls12.
             foreach (var val in Enum.GetValues(typeof(SecurityProtocolType)))
             {
 
                 Console.WriteLine(val.GetHashCode());
-                if (val.GetHashCode() == 3072)
+                if (val.GetHashCode() == (int)SecurityProtocolType.Tls12)
                 {
                     supportsTls = true;
                 }
