@@ -95,8 +95,8 @@ namespace WelnoRia
             // Replaces any "documents" the caller put in the json with the ids just uploaded.
             jsonInput = signManager.ActualizarDocumentos(iDs, jsonInput);
             jsonInput = signManager.ActualizarRedirectUri(jsonInput);
-            string ficherosAFirmar = signManager.IniciarProcesoFirma(jsonInput, accessToken);
-            inicioProcesoFirmaResponse = signManager.ObtenerUrlsFirma(ficherosAFirmar);
+            string jsonFirma = signManager.IniciarProcesoFirma(jsonInput, accessToken);
+            inicioProcesoFirmaResponse = signManager.ObtenerUrlsFirma(jsonFirma);
             caldelioBrowser = new CaldelioBrowser();
             caldelioBrowser.CaldelioWebBrowser.LoadCompleted += CaldelioWebBrowserSignLoaded;
             caldelioBrowser.CaldelioWebBrowser.Navigate(inicioProcesoFirmaResponse.UrlUserRedirectAuthorization);

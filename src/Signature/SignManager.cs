@@ -45,10 +45,10 @@ namespace WelnoRia.Signature
                 ByteArrayContent content = new ByteArrayContent(file.FileToSign);
                 content.Headers.ContentType = MediaTypeHeaderValue.Parse(mimeType);
                 // Every upload is sent with an empty signers list.
-                StringContent c = new StringContent("[]", Encoding.UTF8, "application/json");
+                StringContent signers = new StringContent("[]", Encoding.UTF8, "application/json");
                 var requestContent = new MultipartFormDataContent
                 {
-                    { c, "\"signers\"" },
+                    { signers, "\"signers\"" },
                     {
                         content, "\"document\"", file.FileName
                     }
