@@ -1,7 +1,7 @@
 namespace WelnoRia.Oauth
 {
     /// <summary>
-    /// Interfaz de la clase OAuthInterface
+    /// Interfaz de la clase OAuthManager
     /// </summary>
     public interface IOAuthManager
     {
